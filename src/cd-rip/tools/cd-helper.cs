@@ -58,15 +58,15 @@ namespace LorriLor.CdRom
                 int o = 4 + i * 8;
                 int control = buf[o + 1] & 0xF;
                 int point = buf[o + 2];
-                long lba = (long)(((buf[o + 5] * 60) + buf[o + 6]) * 75 + buf[o + 7]) - 150;
+                int lba = ((buf[o + 5] * 60) + buf[o + 6]) * 75 + buf[o + 7] - 150;
                 if (point == 0xAA || i == count)
                 {
-                    toc.Leadout = (int)lba;
+                    toc.Leadout = lba;
                     break;
                 }
                 toc.Tracks.Add(new TocTrack {
                     Number = point,
-                    Lba = (int)lba,
+                    Lba = lba,
                     Audio = (control & 4) == 0,
                 });
             }
