@@ -88,7 +88,7 @@ namespace LorriLor.CdRom
     internal sealed class Reader : IDisposable
     {
         public const int Chunk = 20;  // 20 sectors = 47040 bytes of audio
-        const int AudioBytes = 2352;
+        public const int AudioBytes = 2352;
         const int C2Bytes = 294;
         const int ModeCdda = 2;
         const int ModeRawWithC2 = 4;
@@ -145,7 +145,7 @@ namespace LorriLor.CdRom
 
         private void Take(int sector, byte[] audio, int at)
         {
-            Marshal.Copy(IntPtr.Add(buf, sector * (c2 ? AudioBytes + C2Bytes : AudioBytes)), audio, at, AudioBytes);
+            Marshal.Copy(IntPtr.Add(buf, sector * Per), audio, at, AudioBytes);
         }
 
         // The mode is probed with a real raw read with C2 data; a drive
@@ -154,7 +154,7 @@ namespace LorriLor.CdRom
         // support.
         public void Probe(int lba, int count)
         {
-            int n = Math.Min(20, count);
+            int n = Math.Min(Chunk, count);
             int err;
             c2 = Raw(lba, n, ModeRawWithC2, out err);
             if (!c2)
@@ -437,7 +437,7 @@ namespace LorriLor.CdRom
                 using (var reader = new Reader(h, toc.Leadout))
                 using (var f = new FileStream(outPath, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
                 {
-                    WriteWavHeader(f, (long)count * 2352);
+                    WriteWavHeader(f, (long)count * Reader.AudioBytes);
                     reader.Probe(start, count);
                     int done = 0;
                     int lastPct = -1;
