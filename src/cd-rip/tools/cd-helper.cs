@@ -186,7 +186,7 @@ namespace LorriLor.CdRom
             var audio = new byte[n * AudioBytes];
             if (ReadChunk(lba, n))
             {
-                var probe = new List<int>();
+                var flagged = new List<int>();
                 var flags = new List<int>();
                 for (int i = 0; i < n; i++)
                 {
@@ -194,7 +194,7 @@ namespace LorriLor.CdRom
                     if (!c2) continue;
                     int f = Flags(i);
                     c2Sectors++;
-                    if (f > 0) { c2Flagged++; probe.Add(i); flags.Add(f); }
+                    if (f > 0) { c2Flagged++; flagged.Add(i); flags.Add(f); }
                 }
                 // Half or more of the sectors flagging means the drive's
                 // error-pointer data is not trustworthy on this disc,
@@ -203,8 +203,8 @@ namespace LorriLor.CdRom
                 // needs a fair sample before it is made.
                 if (c2 && c2Sectors >= 1500 && c2Flagged * 2 >= c2Sectors) c2 = false;
                 if (c2)
-                    for (int i = 0; i < probe.Count; i++)
-                        Reread(lba + probe[i], audio, probe[i] * AudioBytes, flags[i]);
+                    for (int i = 0; i < flagged.Count; i++)
+                        Reread(lba + flagged[i], audio, flagged[i] * AudioBytes, flags[i]);
                 return audio;
             }
             // The drive would not read the chunk at all. Going sector by
