@@ -341,9 +341,9 @@ namespace LorriLor.CdRom
         {
             var arr = new StringBuilder("[");
             bool first = true;
-            foreach (var drive in System.IO.DriveInfo.GetDrives())
+            foreach (var drive in DriveInfo.GetDrives())
             {
-                if (drive.DriveType != System.IO.DriveType.CDRom) continue;
+                if (drive.DriveType != DriveType.CDRom) continue;
                 string letter = drive.Name.Substring(0, 2).ToUpperInvariant();
                 bool ready = false;
                 string label = "", fs = "", vendor = "", product = "";
